@@ -7,7 +7,7 @@ using LibUsbDotNet.DeviceNotify;
 using LibUsbDotNet.Main;
 using SelbeRix.HID;
 
-using SelbeRix.HID.USBClass;
+using static SelbeRix.HID.USBClass;
 
 using log4net;
 

@@ -1,4 +1,4 @@
-using SelbeRix.HID.USBClass;
+using static SelbeRix.HID.USBClass;
 
 namespace SelbeRix
 {

@@ -141,7 +141,7 @@ namespace SelbeRix.FirmwareUpdate
         {
             _logger.InfoFormat("performWritePartitionInfo");
             openPart(SFS_PART_INFO);
-            seekPart(partInfo.PartitionId);
+            seekPart((int)partInfo.PartitionId);
             writePagePart(partInfo.GetPageData());
             closePart();
         }
@@ -250,7 +250,7 @@ namespace SelbeRix.FirmwareUpdate
         private void flagPart(byte part)
         {
             _logger.InfoFormat("flagPart");
-            cmdExec.FlagPart((int)part);
+            cmdExec.FlagPart(part);
         }
 
         private void writeFilePart(byte[] file)

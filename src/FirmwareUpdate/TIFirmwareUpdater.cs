@@ -12,7 +12,7 @@ namespace SelbeRix.FirmwareUpdate
     /// Flashes through the native FirmwareUpdate.dll after switching a CDC device into its
     /// bootloader once per instance; progress and failures reach the caller through Delegate.
     /// </summary>
-    internal class TIFirmwareUpdater : FirmwareUpdaterBase
+    public class TIFirmwareUpdater : FirmwareUpdaterBase
     {
         private static readonly ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private ISelbeRixDevice _usbDevice = null;

@@ -178,7 +178,7 @@ namespace SelbeRix.Model
 		/// </summary>
 		public string DataReveision
 		{
-			get { return _pi.data_rev.ToString(); }
+			get { return string.Join(".", _pi.data_rev); }
 			set
 			{
 				if (value.Length < 3 || value.Length > 11)
