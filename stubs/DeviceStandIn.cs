@@ -223,9 +223,10 @@ namespace StandIn
         {
             ulong min = FromLittleEndian(parameters.Take(6).ToArray());
             ulong max = FromLittleEndian(parameters.Skip(6).ToArray());
-            List<uint> inRange = Pages.Where(p => FromLittleEndian(p.Value.Take(6).ToArray()) >= min &&
-                                                  FromLittleEndian(p.Value.Take(6).ToArray()) <= max)
-                                      .Select(p => p.Key).ToList();
+            List<uint> inRange = (from page in Pages
+                                  let time = FromLittleEndian(page.Value.Take(6).ToArray())
+                                  where time >= min && time <= max
+                                  select page.Key).ToList();
             uint first = inRange.Count == 0 ? 0 : inRange.Min();
             return LittleEndian(first, 4).Concat(LittleEndian((ulong)inRange.Count, 4)).ToArray();
         }

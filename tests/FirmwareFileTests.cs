@@ -40,7 +40,7 @@ namespace SelbeRix.Tests
             }
         }
 
-        static DorribexFirmwareFile Load(string path)
+        internal static DorribexFirmwareFile Load(string path)
         {
             var file = new DorribexFirmwareFile();
             file.Init(path);

@@ -29,13 +29,6 @@ namespace SelbeRix.Tests
             return got;
         }
 
-        static byte[] Encoded(string path, bool cypress)
-        {
-            var file = new DorribexFirmwareFile();
-            file.Init(path);
-            return DorribexFirmwareFile.encodeBin(cypress ? file.GetCyBin() : file.GetBin());
-        }
-
         [Fact]
         public void HxUpdateWritesTheFirmwareThroughThePartitions()
         {
@@ -46,14 +39,15 @@ namespace SelbeRix.Tests
 
                 Assert.Equal(new[] { 0, 100 }, Flash(new HXFirmwareUpdater(bench.Manager.GetDevice("HX0001")), path).Select(n => n.Item1));
 
-                byte[] encoded = Encoded(path, false);
+                byte[] bin = FirmwareFileTests.Load(path).GetBin();
+                byte[] encoded = DorribexFirmwareFile.encodeBin(bin);
                 Assert.Equal(encoded, device.Partition(1).Take(encoded.Length));
                 var info = new DorribexFWPartitionInformation(device.InfoEntry(1));
                 Assert.Equal("2.1.0", info.DataReveision);
                 Assert.Equal((uint)encoded.Length, info.DataLength);
                 Assert.Equal(0x8400u, info.DataAddr);
                 Assert.Equal(Utility.MD5Hash(encoded), info.DataEncodedMD5, ignoreCase: true);
-                Assert.Equal(Utility.MD5Hash(DorribexFirmwareFile.encodeBin(encoded)), info.DataDecodedMD5, ignoreCase: true);
+                Assert.Equal(Utility.MD5Hash(bin), info.DataDecodedMD5, ignoreCase: true);
                 Assert.False(info.Pending);
                 Assert.Equal((byte)1, device.FlaggedPartition);
                 Assert.All(device.Partition(3), b => Assert.Equal(0xFF, b));
@@ -68,7 +62,7 @@ namespace SelbeRix.Tests
             {
                 bench.Device("HX0002").HxBslRevision = "1.9.0";
                 string path = FirmwareFileTests.WriteHff(FirmwareFileTests.Txt, FirmwareFileTests.CyTxt);
-                byte[] encoded = Encoded(path, true);
+                byte[] encoded = DorribexFirmwareFile.encodeBin(FirmwareFileTests.Load(path).GetCyBin());
 
                 foreach (string serial in new[] { "HX0001", "HX0002" })
                     Assert.Equal(100, Flash(new HXFirmwareUpdater(bench.Manager.GetDevice(serial)), path).Last().Item1);
