@@ -152,8 +152,8 @@ namespace StandIn
         internal void PluggedIn(UsbRegistry registry)
         {
             Registry = registry;
-            _clockSet = (ulong)((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds * 256);
             _clockSetAt = DateTime.UtcNow;
+            _clockSet = (ulong)((_clockSetAt - new DateTime(1970, 1, 1)).TotalSeconds * 256);
         }
 
         internal void Receive(byte[] frame)
