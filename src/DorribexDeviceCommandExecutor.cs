@@ -504,10 +504,9 @@ namespace SelbeRix
 
                 try
                 {
-                    // If a corrupt pointer gives a first page at or above currentPage, the loop
-                    // does not end by itself. The walk only moves backward while each session
-                    // starts below the page being looked at.
-                    currentPage = checked(firstPageOfSession - 1);
+                    // A corrupt pointer may give a first page above currentPage. The walk then goes
+                    // on from the page just below currentPage, so it always moves backward.
+                    currentPage = checked(Math.Min(firstPageOfSession, currentPage) - 1);
                 }
                 catch (OverflowException)
                 {

@@ -134,9 +134,10 @@ namespace SelbeRix
 			// Create dorribex object
 			var dev = new SelbeRixDevice(usbDevice);
 
-			// A reconnect with a known serial replaces the old object without disposing it.
+			// A reconnect with a known serial disposes the old object and replaces it.
 			if (_devices.ContainsKey(usbDevice.Info.SerialString))
 			{
+				(_devices[usbDevice.Info.SerialString] as IDisposable)?.Dispose();
 				_devices[usbDevice.Info.SerialString] = dev;
 			}
 			else

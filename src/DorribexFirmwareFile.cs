@@ -48,7 +48,7 @@ namespace SelbeRix
         private string _cyTxt;
         private byte[] _bin;
         private byte[] _cyBin;
-        private UInt32 _cyBinAddr;
+        private UInt32 _cyBinAddr = UInt32.MaxValue;
 
         public String FirmwareFileContent
         {

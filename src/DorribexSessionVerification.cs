@@ -32,10 +32,12 @@ namespace SelbeRix
 
             if (_currentPage++ == _session.EndPage)
             {     
-                Byte[] prev = new Byte[_previousPage.Length - 10];
+                // A session of one page has no previous page.
+                Byte[] prev = new Byte[_previousPage == null ? 0 : _previousPage.Length - 10];
                 Byte[] curr = new Byte[page.Length - 10];
 
-                Array.Copy(_previousPage, 10, prev, 0, _previousPage.Length - 10);
+                if (_previousPage != null)
+                    Array.Copy(_previousPage, 10, prev, 0, _previousPage.Length - 10);
                 Array.Copy(page, 10, curr, 0, page.Length - 10);
 
                 var data = prev.Concat(curr).ToArray();

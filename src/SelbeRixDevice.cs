@@ -119,7 +119,13 @@ namespace SelbeRix
 				                int lengthRead;
 				                Byte[] readBuffer = new Byte[1024];
 				                ErrorCode ec = reader.Read(readBuffer, WriteCommandTimeout, out lengthRead);
-				                timeOut += WriteCommandTimeout;
+				                if (ec != ErrorCode.Success && ec != ErrorCode.IoTimedOut)
+				                {
+					                throw new UsbException(string.Format("There was an error reading the output of command [{0}] from the device [{1}]. Error code : [{2}]", strCommand, _usbDevice.Info.SerialString, ec.ToString()));
+				                }
+				                // Only a read that brings nothing counts toward the timeout.
+				                if (lengthRead == 0)
+					                timeOut += WriteCommandTimeout;
 
 				                if (lengthRead > 0)
 				                {
@@ -154,6 +160,7 @@ namespace SelbeRix
             });
 
             signal.WaitOne();
+            signal.Dispose();
             if (exDuringSendCommand != null)
                 throw exDuringSendCommand;
             

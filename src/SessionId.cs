@@ -207,10 +207,8 @@ namespace SelbeRix
 				return false;
 			}
 
-			// Equals throws if the other object's SoftwareId or DeviceUid is null, while
-			// GetHashCode treats null as empty.
-			return item.Timestamp == Timestamp && item.SoftwareId.Equals(SoftwareId) &&
-			       item.SoftwareProtocol == SoftwareProtocol && item.UserId == UserId && item.DeviceUid.Equals(DeviceUid);
+			return item.Timestamp == Timestamp && string.Equals(item.SoftwareId, SoftwareId) &&
+			       item.SoftwareProtocol == SoftwareProtocol && item.UserId == UserId && string.Equals(item.DeviceUid, DeviceUid);
 		}
 
 		/// <summary>

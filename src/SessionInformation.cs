@@ -98,10 +98,8 @@ namespace SelbeRix
 				return false;
 			}
 
-			// Equality requires a non-null SessionId on this object, or Equals throws
-			// NullReferenceException.
 			return item.StartTimestamp == StartTimestamp && item.EndTimestamp == EndTimestamp && item.StartPage == StartPage && item.EndPage == EndPage &&
-			       item.PageCount == PageCount && item.Corrupted == Corrupted && item.SessionId.Equals(SessionId);
+			       item.PageCount == PageCount && item.Corrupted == Corrupted && Equals(item.SessionId, SessionId);
 		}
 
 		/// <summary>

@@ -2,7 +2,8 @@
 // (direction, command char, parameters, '\r') written to endpoint 2 and computes each reply from
 // its own state: identity, battery, clock, default user, data pages and flash partitions.
 // A reply is direction, command char, payload, '\r'; an error is direction, 'E', code low byte,
-// code high byte, '\r'. Tests set its data pages, battery level and revisions directly.
+// code high byte, '\r'. Tests set its data pages, battery level and revisions directly, and may
+// have it send its replies in packets or keep a worn flash partition.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,6 +107,16 @@ namespace StandIn
         public int BatteryLevel { get; set; }
 
         /// <summary>
+        /// Bytes the device sends for each read; 0 sends the whole reply at once.
+        /// </summary>
+        public int PacketSize { get; set; }
+
+        /// <summary>
+        /// A partition whose flash no longer takes writes: it acknowledges them and keeps its content.
+        /// </summary>
+        public byte? WornPartition { get; set; }
+
+        /// <summary>
         /// Recorded data pages by page number; a page not here reads as 0xFF.
         /// </summary>
         public Dictionary<uint, byte[]> Pages { get; private set; }
@@ -170,16 +181,18 @@ namespace StandIn
             lock (_locker)
             {
                 if (_reply == null) return 0;
-                int length = Math.Min(buffer.Length, _reply.Length);
+                int length = Math.Min(buffer.Length, PacketSize > 0 ? Math.Min(PacketSize, _reply.Length) : _reply.Length);
                 Array.Copy(_reply, buffer, length);
                 _reply = length == _reply.Length ? null : _reply.Skip(length).ToArray();
                 return length;
             }
         }
 
+        // What was sent and not read; a packet never outgrows the reader's buffer, so with packets
+        // the rest of the reply is still in the device.
         internal void DropReply()
         {
-            lock (_locker) _reply = null;
+            lock (_locker) if (PacketSize == 0) _reply = null;
         }
 
         private byte[] Execute(byte[] frame)
@@ -272,9 +285,9 @@ namespace StandIn
         {
             byte[] partition = OpenedPartition();
             if (_cursor + data.Length > partition.Length) throw new CommandError(InvalidPagePart);
-            if (write)
+            if (write && _openPartition != WornPartition)
                 Array.Copy(data, 0, partition, _cursor, data.Length);
-            else
+            else if (!write)
                 Array.Copy(partition, _cursor, data, 0, data.Length);
             _cursor += data.Length;
             return write ? Empty : data;

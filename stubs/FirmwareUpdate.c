@@ -2,7 +2,8 @@
  * Stand-in for FirmwareUpdate.dll, the native bootloader flasher that talks to the device in its
  * HID mode: there is no such device here. It reads the TI-TXT file it is given (@ADDR lines, lines
  * of hex bytes, q), reports progress through notify after each section, then 100 with the number
- * of data bytes it took; -1 with a message when the file can't be read or holds no data.
+ * of data bytes it took; -1 with a message when the file can't be read or holds no data, and for
+ * each section that holds a token that isn't a hex byte.
  * Built with gcc -shared -fPIC to libFirmwareUpdate.so, where Mono's DllImport finds it.
  */
 #include <ctype.h>
@@ -21,6 +22,7 @@ void UpdateFirmware(const char *filename, notify_t notify)
     char line[1024];
     char status[128];
     long sections = 0, section = 0, bytes = 0;
+    int bad = 0;
     FILE *file = fopen(filename, "r");
 
     if (file == NULL)
@@ -46,11 +48,18 @@ void UpdateFirmware(const char *filename, notify_t notify)
                 notify((int)(section * 99 / sections), status);
             }
             section++;
+            bad = 0;
             continue;
         }
         for (char *token = strtok(line, " \t\r\n"); token != NULL; token = strtok(NULL, " \t\r\n"))
             if (is_hex_byte(token))
                 bytes++;
+            else if (!bad)
+            {
+                bad = 1;
+                snprintf(status, sizeof status, "Section %ld holds a bad byte", section);
+                notify(-1, status);
+            }
     }
     fclose(file);
 

@@ -80,6 +80,8 @@ namespace SelbeRix.Tests
                 Assert.Equal("firmware", current.PartitionType);
                 Assert.Equal(256u, current.PartitionSize);
                 Assert.Equal("1.0.7", current.DataReveision);
+                current.DataReveision = "123";
+                Assert.Equal("1.2.3", current.DataReveision);
 
                 byte[] data = Enumerable.Range(0, 512).Select(i => (byte)i).ToArray();
                 executor.OpenPartition(2);

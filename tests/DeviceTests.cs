@@ -87,6 +87,10 @@ namespace SelbeRix.Tests
                 Assert.Throws<CommandTimeoutException>(() => device.SendCommand(Encoding.ASCII.GetBytes("!<\r")));
                 Assert.False(device.IsOpen);
                 Assert.Equal(4, device.SendCommand(Encoding.ASCII.GetBytes("?L\r")).Length);
+
+                // A reply in packets of 32 bytes takes 17 reads
+                bench.Device("HX0001").PacketSize = 32;
+                Assert.Equal(page, device.SendCommand(new byte[] { (byte)'?', (byte)'G', 0, 0, 0, 0, (byte)'\r' }, 515));
             }
         }
     }

@@ -67,6 +67,7 @@ namespace SelbeRix.Tests
         [Fact]
         public void LoadsAnHffFileWithItsCypressImage()
         {
+            Assert.Equal(64u, Load(WriteHff(Txt, CyTxt)).GetCyBinAddr());
             DorribexFirmwareFile file = Load(WriteHff(Txt, CyTxt));
 
             Assert.Equal("2.1.0", file.GetRevision());

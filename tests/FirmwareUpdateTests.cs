@@ -83,6 +83,13 @@ namespace SelbeRix.Tests
                 Assert.NotEmpty(notes.Last().Item2);
                 Assert.Null(bench.Device("HX0001").FlaggedPartition);
 
+                // The firmware read back from the partition is not the one written
+                bench.Device("HX0001").WornPartition = 1;
+                notes = Flash(new HXFirmwareUpdater(bench.Manager.GetDevice("HX0001")), Bench.WriteFile("HX_2_1_0.txt", FirmwareFileTests.Txt));
+                Assert.Equal(-1, notes.Last().Item1);
+                Assert.True(new DorribexFWPartitionInformation(bench.Device("HX0001").InfoEntry(1)).Pending);
+                Assert.Null(bench.Device("HX0001").FlaggedPartition);
+
                 ISelbeRixDevice unplugged = bench.Manager.GetDevice("HX0002");
                 UsbBus.Unplug(bench.Device("HX0002"));
                 notes = Flash(new HXFirmwareUpdater(unplugged), Bench.WriteFile("HX_2_1_0.txt", FirmwareFileTests.Txt));
@@ -103,9 +110,33 @@ namespace SelbeRix.Tests
                 Assert.Throws<InvalidOperationException>(() => new TIFirmwareUpdater(usbDevice).FlashFirmware(Path.Combine(Path.GetTempPath(), "missing", "HX_2_1_0.txt"), (p, s) => { }));
                 Assert.Empty(device.Received);
 
-                List<Tuple<int, string>> notes = Flash(new TIFirmwareUpdater(usbDevice), Bench.WriteFile("HX_2_1_0.txt", FirmwareFileTests.Txt));
+                var updater = new TIFirmwareUpdater(usbDevice);
+                List<Tuple<int, string>> notes = Flash(updater, Bench.WriteFile("HX_2_1_0.txt", FirmwareFileTests.Txt));
                 Assert.Equal(Tuple.Create(100, "8 bytes written"), notes.Last());
                 Assert.Equal("!F", string.Concat(device.Received.Single().Take(2).Select(b => (char)b)));
+
+                // Content with CRLF line ends: the caller's own file is flashed and kept
+                string crlf = FirmwareFileTests.Txt.Replace("\n", "\r\n");
+                string path = Bench.WriteFile("HX_2_1_0.txt", crlf);
+                Assert.Equal(Tuple.Create(100, "8 bytes written"), Flash(updater, path).Last());
+                System.Threading.Thread.Sleep(500);
+                Assert.True(File.Exists(path));
+                Assert.Equal(Tuple.Create(100, "8 bytes written"), Flash(updater, FirmwareFileTests.WriteHff(crlf)).Last());
+            }
+        }
+
+        [Fact]
+        public void TiUpdateTriesOnceMoreThenReportsTheFailure()
+        {
+            using (var bench = new Bench("HX0001"))
+            {
+                string path = Bench.WriteFile("HX_2_1_0.txt", "@8400\nZZ\n@8500\nZZ\n@8600\nZZ\n@FFFE\n00 84\nq\n");
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+
+                List<Tuple<int, string>> notes = Flash(new TIFirmwareUpdater(bench.Manager.GetDevice("HX0001")), path);
+                Assert.Equal(Tuple.Create(-1, "Section 3 holds a bad byte"), notes.Single());
+                // Two runs, each after the three seconds given to the bootloader
+                Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(6));
             }
         }
     }

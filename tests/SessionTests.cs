@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using StandIn;
 using Xunit;
 
@@ -67,7 +69,7 @@ namespace SelbeRix.Tests
         }
 
         [Fact]
-        public void SessionsWithBadDatesOrMarkerGetTheirCorruptionType()
+        public async Task SessionsWithBadDatesOrMarkerGetTheirCorruptionType()
         {
             using (var bench = new Bench("HX0001"))
             {
@@ -82,7 +84,28 @@ namespace SelbeRix.Tests
                 Assert.Equal(new[] { SessionCorruptionType.None, SessionCorruptionType.SessionId, SessionCorruptionType.SessionIdTimestamp,
                                      SessionCorruptionType.EndDate, SessionCorruptionType.StartDate },
                              bench.Executor("HX0001").GetSessions().Select(s => s.CorruptionType).ToArray());
+
+                // A last page that says its session starts above it: the walk goes on below it
+                Store(device, 10, 1, Start, End, Start);
+                BitConverter.GetBytes(20u).CopyTo(device.Pages[10], 6);
+                Task<List<SessionInformation>> listing = Task.Run(() => bench.Executor("HX0001").GetSessions());
+                Assert.Same(listing, await Task.WhenAny(listing, Task.Delay(TimeSpan.FromSeconds(10))));
+                List<SessionInformation> sessions = await listing;
+                Assert.Equal(new uint[] { 20, 8, 6, 4, 2, 0 }, sessions.Select(s => s.StartPage));
+                Assert.Equal(SessionCorruptionType.StartDate, sessions[0].CorruptionType);
             }
+        }
+
+        // Clears the last page from byte 100 and puts there the CRC of the pages' data up to it
+        static ushort Seal(params byte[][] pages)
+        {
+            byte[] last = pages.Last();
+            Array.Clear(last, 100, 412);
+            var crc = new CRC.CRC(0);
+            foreach (byte[] page in pages) crc.CrcInputDataArray(page.Skip(10).Take(page == last ? 90 : 502).ToArray());
+            ushort value = crc.GetCrcValue();
+            new byte[] { 0x63, 0xF2, 0, 0, 0, 0, (byte)value, (byte)(value >> 8) }.CopyTo(last, 100);
+            return value;
         }
 
         [Fact]
@@ -97,12 +120,7 @@ namespace SelbeRix.Tests
                 DeviceStandIn device = bench.Device("HX0001");
                 Store(device, 0, 3, Start, End, Start);
                 byte[] last = device.Pages[2];
-                Array.Clear(last, 100, 412);
-                crc = new CRC.CRC(0);
-                for (uint p = 0; p < 2; p++) crc.CrcInputDataArray(device.Pages[p].Skip(10).ToArray());
-                crc.CrcInputDataArray(last.Skip(10).Take(90).ToArray());
-                ushort value = crc.GetCrcValue();
-                new byte[] { 0x63, 0xF2, 0, 0, 0, 0, (byte)value, (byte)(value >> 8) }.CopyTo(last, 100);
+                ushort value = Seal(device.Pages[0], device.Pages[1], last);
 
                 DorribexDeviceCommandExecutor executor = bench.Executor("HX0001");
                 SessionInformation session = executor.GetSessions().Single();
@@ -126,6 +144,16 @@ namespace SelbeRix.Tests
                 feed();
                 Assert.Equal(-1, verification.IsValid());
                 Assert.Equal(DorribexDeviceErrorCodeContants.HSAPIUSB_HSV_NO_CRC, verification.CrcCode());
+
+                // A session of one page: its first page is its last
+                Store(device, 3, 1, Start.AddDays(1), End.AddDays(1), Start.AddDays(1));
+                value = Seal(device.Pages[3]);
+                session = executor.GetSessions().First();
+                Assert.Equal(3u, session.EndPage);
+                verification = new DorribexSessionVerification(session);
+                verification.FeedPage(executor.GetPage(3));
+                Assert.Equal(1, verification.IsValid());
+                Assert.Equal(value, verification.CrcValue());
             }
         }
     }

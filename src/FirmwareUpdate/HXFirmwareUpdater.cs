@@ -160,6 +160,9 @@ namespace SelbeRix.FirmwareUpdate
             if (!compareFile(data))
             {
                 _logger.ErrorFormat("Not same when comparing written firmware to partition and what we have in app");
+                // The pending bit stays set and the slot is not flagged.
+                closePart();
+                throw new InvalidOperationException("The firmware read back from the partition is not the one written");
             }
             else
             {

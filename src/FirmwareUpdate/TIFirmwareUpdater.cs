@@ -17,6 +17,7 @@ namespace SelbeRix.FirmwareUpdate
         private static readonly ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private ISelbeRixDevice _usbDevice = null;
         private bool _alreadyEnterBSL = false;
+        private bool _alreadyRetried = false;
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void UpdateFirmwareDelegate(string filename, MulticastDelegate callback);
@@ -30,8 +31,8 @@ namespace SelbeRix.FirmwareUpdate
 
 
         /// <summary>
-        /// Takes its content from Hff.FirmwareFileContent, not from filePath; filePath is only
-        /// checked for existence and supplies the output file name.
+        /// Takes its content from Hff.FirmwareFileContent, not from filePath; filePath is checked
+        /// for existence, compared with that content and supplies the output file name.
         /// </summary>
         protected string PrepareFirmwareFile(string filePath)
         {
@@ -41,9 +42,10 @@ namespace SelbeRix.FirmwareUpdate
             string firmware = Hff.FirmwareFileContent;
 
             // True when the content has no carriage return at all, so every bare newline must
-            // become CRLF before the native tool reads it.
+            // become CRLF before the native tool reads it. Content that isn't the file's own text,
+            // as from an .hff file, is written to a copy too.
             bool hasMSDosLineEnding = firmware.IndexOf('\r') == -1;
-            if (hasMSDosLineEnding)
+            if (hasMSDosLineEnding || firmware != File.ReadAllText(filePath))
             {
                 string pathInMyDoc = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 string pathFolder = System.IO.Path.Combine(pathInMyDoc, "Dorribex\\Firmware");
@@ -82,7 +84,7 @@ namespace SelbeRix.FirmwareUpdate
                 {
                     // With no carriage return in the content, every "\n" becomes "\r\n" and none
                     // is doubled.
-                    string firmwareString = firmware.Replace("\n", "\r\n");
+                    string firmwareString = hasMSDosLineEnding ? firmware.Replace("\n", "\r\n") : firmware;
                     writer.WriteLine(firmwareString);
                 }
                 // From here on the caller works with the converted copy, which the finally block
@@ -95,8 +97,8 @@ namespace SelbeRix.FirmwareUpdate
         protected override void FlashFirmware()
         {
             // Runs before the BSL switch so a missing input file throws before the device changes
-            // mode.
-            FilePath = PrepareFirmwareFile(FilePath);
+            // mode. FilePath keeps the caller's file, so a retry prepares it again.
+            string firmwarePath = PrepareFirmwareFile(FilePath);
 
             // The flag keeps a retry from sending EnterBSL to a device that is already in its
             // bootloader.
@@ -121,6 +123,7 @@ namespace SelbeRix.FirmwareUpdate
             // arrive only through Delegate.
             Task.Factory.StartNew(() =>
                 {
+                    bool retry = false;
                     try
                     {
                         #region update via DllImport
@@ -128,27 +131,29 @@ namespace SelbeRix.FirmwareUpdate
                         {
                             bool failed = false;
                             short count = 0;
+                            string failure = null;
                             // Gives the device three seconds to come up in its bootloader before
                             // the native tool opens it.
                             System.Threading.Thread.Sleep(3000);
 
                             UpdateFirmwareInternal(
-                                FilePath,
+                                firmwarePath,
                                 new DelegateNotify((p, s) =>
                                 {
                                     if (p == -1)
                                     {
                                         _logger.InfoFormat("flashing firmware failed : {0} - {1}", p, s);
                                         failed = true;
+                                        failure = s;
                                         count++;
 
-                                        // On the third failure report the whole flash restarts;
-                                        // failed is never reset, so the restarted run reports
+                                        // On the third failure report the whole flash runs once
+                                        // more, when this run has ended; the restarted run reports
                                         // through its own closure.
-                                        if (count == 3)
+                                        if (count == 3 && !_alreadyRetried)
                                         {
-                                            _logger.InfoFormat("flashing firmware failed. Will retry!");
-                                            this.FlashFirmware();
+                                            retry = true;
+                                            _alreadyRetried = true;
                                         }
                                     }
                                     else
@@ -164,12 +169,22 @@ namespace SelbeRix.FirmwareUpdate
                                         else
                                         {
                                             _logger.InfoFormat("flashing firmware failed : {0} - {1}", p, s);
-                                            //let it go ... we are retrying after 3 sec
+                                            //let it go ... the failure is reported when the run ends
                                         }
                                     }
 
                                 })
                             );
+
+                            if (retry)
+                            {
+                                _logger.InfoFormat("flashing firmware failed. Will retry!");
+                                this.FlashFirmware();
+                            }
+                            else if (failed)
+                            {
+                                Delegate(-1, failure);
+                            }
                         }
                         #endregion
                     }
@@ -180,13 +195,13 @@ namespace SelbeRix.FirmwareUpdate
                     }
                     finally
                     {
-                        // Also removes the converted copy, and the original file when it was used
-                        // unchanged.
-                        if (File.Exists(FilePath))
+                        // Removes the converted copy, unless a retry has written its own in its
+                        // place; the caller's file stays.
+                        if (!retry && firmwarePath != FilePath && File.Exists(firmwarePath))
                         {
                             try
                             {
-                                File.Delete(FilePath);
+                                File.Delete(firmwarePath);
                             }
                             catch
                             {
@@ -218,14 +233,20 @@ namespace SelbeRix.FirmwareUpdate
                 if (dllHandle == IntPtr.Zero)
                     throw new InvalidOperationException("LoadLibrary IntPrt is Zero");
 
-                IntPtr updateFirmwareFuncHandle = NativeMethods.GetProcAddress(dllHandle, "UpdateFirmware");
-                if (updateFirmwareFuncHandle == IntPtr.Zero)
-                    throw new InvalidOperationException("LoadLibGetProcAddressrary IntPrt is Zero");
+                try
+                {
+                    IntPtr updateFirmwareFuncHandle = NativeMethods.GetProcAddress(dllHandle, "UpdateFirmware");
+                    if (updateFirmwareFuncHandle == IntPtr.Zero)
+                        throw new InvalidOperationException("LoadLibGetProcAddressrary IntPrt is Zero");
 
-                UpdateFirmwareDelegate del2 = (UpdateFirmwareDelegate)Marshal.GetDelegateForFunctionPointer(updateFirmwareFuncHandle, typeof(UpdateFirmwareDelegate));
-                // Passes the same callback so progress reporting behaves the same on both paths.
-                del2(filePath, del);
-                NativeMethods.FreeLibrary(dllHandle);
+                    UpdateFirmwareDelegate del2 = (UpdateFirmwareDelegate)Marshal.GetDelegateForFunctionPointer(updateFirmwareFuncHandle, typeof(UpdateFirmwareDelegate));
+                    // Passes the same callback so progress reporting behaves the same on both paths.
+                    del2(filePath, del);
+                }
+                finally
+                {
+                    NativeMethods.FreeLibrary(dllHandle);
+                }
             }
         }
     }

@@ -191,13 +191,12 @@ namespace SelbeRix.Model
 				{
 					// 3 digit version
 					int result;
-					// The three-character form means single digits. Each char is stored by its
-					// code, so "123" is stored as 0x31 0x32 0x33.
+					// The three-character form means single digits, so "123" is stored as 1 2 3.
 					if (int.TryParse(value[0].ToString(), out result) && int.TryParse(value[1].ToString(), out result) && int.TryParse(value[2].ToString(), out result))
 					{
-						_pi.data_rev[0] = Convert.ToByte(value[0]);
-						_pi.data_rev[1] = Convert.ToByte(value[1]);
-						_pi.data_rev[2] = Convert.ToByte(value[2]);
+						_pi.data_rev[0] = Convert.ToByte(value[0].ToString());
+						_pi.data_rev[1] = Convert.ToByte(value[1].ToString());
+						_pi.data_rev[2] = Convert.ToByte(value[2].ToString());
 					}
 					else
 					{
@@ -208,8 +207,8 @@ namespace SelbeRix.Model
 				{
 					// 3 numbers version
 					string[] versions = value.Split(".".ToCharArray());
-					int result;
-					if (int.TryParse(versions[0], out result) && int.TryParse(versions[1], out result) && int.TryParse(versions[2], out result))
+					byte result;
+					if (versions.Length >= 3 && byte.TryParse(versions[0], out result) && byte.TryParse(versions[1], out result) && byte.TryParse(versions[2], out result))
 					{
 						_pi.data_rev[0] = Convert.ToByte(versions[0]);
 						_pi.data_rev[1] = Convert.ToByte(versions[1]);
