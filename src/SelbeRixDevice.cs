@@ -123,9 +123,6 @@ namespace SelbeRix
 				                {
 					                throw new UsbException(string.Format("There was an error reading the output of command [{0}] from the device [{1}]. Error code : [{2}]", strCommand, _usbDevice.Info.SerialString, ec.ToString()));
 				                }
-				                // Only a read that brings nothing counts toward the timeout.
-				                if (lengthRead == 0)
-					                timeOut += WriteCommandTimeout;
 
 				                if (lengthRead > 0)
 				                {
@@ -133,6 +130,11 @@ namespace SelbeRix
 					                bool shouldStop = stopReadingDelegate(readBuffer, lengthRead);
 					                if (shouldStop)
 						                keepReading = false;
+				                }
+				                else
+				                {
+					                // Only a read that brings nothing counts toward the timeout.
+					                timeOut += WriteCommandTimeout;
 				                }
 
 				                reader.Flush();

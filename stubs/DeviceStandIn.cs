@@ -285,10 +285,10 @@ namespace StandIn
         {
             byte[] partition = OpenedPartition();
             if (_cursor + data.Length > partition.Length) throw new CommandError(InvalidPagePart);
-            if (write && _openPartition != WornPartition)
-                Array.Copy(data, 0, partition, _cursor, data.Length);
-            else if (!write)
+            if (!write)
                 Array.Copy(partition, _cursor, data, 0, data.Length);
+            else if (_openPartition != WornPartition)
+                Array.Copy(data, 0, partition, _cursor, data.Length);
             _cursor += data.Length;
             return write ? Empty : data;
         }
