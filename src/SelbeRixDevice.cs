@@ -57,7 +57,7 @@ namespace SelbeRix
             
             IUsbDevice wholeUsbDevice = _usbDevice as IUsbDevice;
 
-            bool setConfigSucceed = wholeUsbDevice.SetConfiguration((byte)1);
+            bool setConfigSucceed = wholeUsbDevice.SetConfiguration(1);
             if (!setConfigSucceed) throw new OpenUsbException(string.Format("Unable to set configuration on usb device [{0}]", _usbDevice.Info.SerialString));
 
             bool claimInterfaceSucceed = wholeUsbDevice.ClaimInterface(1);
@@ -139,7 +139,7 @@ namespace SelbeRix
 
 				                reader.Flush();
 
-				                if (timeOut == 5000 && keepReading)
+				                if (timeOut == ReadCommandTimeout && keepReading)
 				                {
 					                throw new CommandTimeoutException(string.Format("Reading command [{0}] output timeout", strCommand), command);
 				                }
