@@ -64,7 +64,7 @@ namespace SelbeRix
 		/// </summary>
 		/// <param name="key"></param>
 		/// <returns></returns>
-		private static byte[] EncryptInitalize(byte[] key)
+		private static byte[] EncryptInitialize(byte[] key)
 		{
 			byte[] s = Enumerable.Range(0, 256)
 			  .Select(i => (byte)i)
@@ -89,7 +89,7 @@ namespace SelbeRix
 		/// <returns></returns>
 		private static IEnumerable<byte> EncryptOutput(byte[] key, IEnumerable<byte> data)
 		{
-			byte[] s = EncryptInitalize(key);
+			byte[] s = EncryptInitialize(key);
 
 			int i = 0;
 			int j = 0;

@@ -8,13 +8,13 @@ namespace SelbeRix.FirmwareUpdate
 {
     public class HXFirmwareUpdater : FirmwareUpdaterBase
     {
-        private ISelbeRixDevice _usbDevlce;
+        private ISelbeRixDevice _usbDevice;
         private DorribexDeviceCommandExecutor cmdExec;
 
         public HXFirmwareUpdater(ISelbeRixDevice usbDevice)
         {
-            _usbDevlce = usbDevice;
-            cmdExec = new DorribexDeviceCommandExecutor(_usbDevlce);
+            _usbDevice = usbDevice;
+            cmdExec = new DorribexDeviceCommandExecutor(_usbDevice);
         }
 
         protected override void FlashFirmware()

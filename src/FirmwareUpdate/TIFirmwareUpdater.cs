@@ -44,8 +44,8 @@ namespace SelbeRix.FirmwareUpdate
             // True when the content has no carriage return at all, so every bare newline must
             // become CRLF before the native tool reads it. Content that isn't the file's own text,
             // as from an .hff file, is written to a copy too.
-            bool hasMSDosLineEnding = firmware.IndexOf('\r') == -1;
-            if (hasMSDosLineEnding || firmware != File.ReadAllText(filePath))
+            bool needsMSDosLineEnding = firmware.IndexOf('\r') == -1;
+            if (needsMSDosLineEnding || firmware != File.ReadAllText(filePath))
             {
                 string pathInMyDoc = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 string pathFolder = System.IO.Path.Combine(pathInMyDoc, "Dorribex\\Firmware");
@@ -84,7 +84,7 @@ namespace SelbeRix.FirmwareUpdate
                 {
                     // With no carriage return in the content, every "\n" becomes "\r\n" and none
                     // is doubled.
-                    string firmwareString = hasMSDosLineEnding ? firmware.Replace("\n", "\r\n") : firmware;
+                    string firmwareString = needsMSDosLineEnding ? firmware.Replace("\n", "\r\n") : firmware;
                     writer.WriteLine(firmwareString);
                 }
                 // From here on the caller works with the converted copy, which the finally block

@@ -9,12 +9,12 @@ namespace SelbeRix.HID
     {
         nint _deviceNotificationHandle = default(IntPtr);
 
-        List<USBClass.DeviceProperties> _hidDevicePath = new();
+        List<USBClass.DeviceProperties> _hidDevices = new();
 
         /// <summary>
         /// Exposes the live list, so callers see each rescan without fetching it again.
         /// </summary>
-        public IList<USBClass.DeviceProperties> HidDevices => _hidDevicePath;
+        public IList<USBClass.DeviceProperties> HidDevices => _hidDevices;
 
         USBClass usbClass = new();
 
@@ -51,7 +51,7 @@ namespace SelbeRix.HID
         {
             try
             {
-                _hidDevicePath.Clear();
+                _hidDevices.Clear();
                 usbClass.USBDeviceAttached -= usbClass_USBDeviceAttached;
                 usbClass.USBDeviceRemoved -= usbClass_USBDeviceRemoved;
 
@@ -79,7 +79,7 @@ namespace SelbeRix.HID
         private bool DetectHid()
         {
             // Cleared before the try, so a failed scan leaves the list empty rather than stale.
-            _hidDevicePath.Clear();
+            _hidDevices.Clear();
             try
             {
                 List<USBClass.DeviceProperties> listHidDeviceProperties = new();
@@ -87,7 +87,7 @@ namespace SelbeRix.HID
                 // Lists only devices with this vendor and product ID.
                 USBClass.GetUSBDevice(0x2047, 0x200, listHidDeviceProperties, false);
 
-                _hidDevicePath.AddRange(listHidDeviceProperties);
+                _hidDevices.AddRange(listHidDeviceProperties);
 
                 return true;
             }
