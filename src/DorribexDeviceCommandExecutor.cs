@@ -309,7 +309,7 @@ namespace SelbeRix
             commandParameters[5] = (byte)((dorribexTime >> 40) & 0xFF);
 
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Clock, commandParameters);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace SelbeRix
         {
             _logger.DebugFormat("Identify called for device {0}", _usbDevice.Serial);
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.ReadCommand, DorribexDeviceCommandConstants.Identify, null);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ namespace SelbeRix
         {
             _logger.DebugFormat("Erase called for device {0}", _usbDevice.Serial);
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Erase, null);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -537,7 +537,7 @@ namespace SelbeRix
         {
             _logger.DebugFormat("Reset called for device {0}", _usbDevice.Serial);
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Reset, null);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -572,7 +572,7 @@ namespace SelbeRix
             commandParameters[3] = (byte)((userId >> 24) & 0xFF);
 
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.User, commandParameters);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -581,7 +581,7 @@ namespace SelbeRix
         public void EnterBSL()
         {
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Bsl, null);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -605,7 +605,7 @@ namespace SelbeRix
         public void OpenPartition(byte partitionId)
         {
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Part_Active, new[] { partitionId });
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -621,7 +621,7 @@ namespace SelbeRix
             commandParameters[3] = (byte)((seekPage >> 24) & 0xFF);
 
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Part_Seek, commandParameters);
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -660,7 +660,7 @@ namespace SelbeRix
         public void FlagPart(byte part)
         {
             var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Part_Flag, new[] { part });
-            var byteOutput = SendCommand(byteCommand);
+            SendCommand(byteCommand);
         }
 
         /// <summary>
@@ -682,7 +682,7 @@ namespace SelbeRix
             try
             {
                 var byteCommand = BuildCommand(DorribexDeviceCommandConstants.WriteCommand, DorribexDeviceCommandConstants.Restart, null);
-                var byteOutput = SendCommand(byteCommand);
+                SendCommand(byteCommand);
             }
             catch (CommandTimeoutException)
             {

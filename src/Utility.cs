@@ -56,7 +56,7 @@ namespace SelbeRix
 			DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			// The value is in 1/256 second units, and the remainder is discarded. For example,
 			// 256*60+128 gives 00:01:00.
-			return Epoch.AddSeconds(dorribexTime / (ulong)256);
+			return Epoch.AddSeconds(dorribexTime / 256);
 		}
 
 		/// <summary>

@@ -58,7 +58,7 @@ namespace SelbeRix.CRC
         //
         public ushort GetCrcValue()
         {
-            return (ushort)crc;
+            return crc;
         }
     }// CRC
 }// namespace CRC

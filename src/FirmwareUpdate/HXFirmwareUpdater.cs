@@ -86,9 +86,7 @@ namespace SelbeRix.FirmwareUpdate
         {
             _logger.InfoFormat("performWriteFirmware");
             
-            byte[] data = bin;
             byte[] file = DorribexFirmwareFile.encodeBin(bin);
-            uint addr = binAddr;
             if (file == null) throw new InvalidOperationException(String.Format("Unable to write firmware with this firmware file. Firmware revision might be not good."));
 
             //open partition info
@@ -99,8 +97,8 @@ namespace SelbeRix.FirmwareUpdate
             // The length and both MD5s let the stored image be checked in its encoded and its
             // decoded form.
             partInfo.DataLength = (UInt32)file.Length;
-            partInfo.DataAddr = addr;
-            partInfo.DataDecodedMD5 = Utility.MD5Hash(data);
+            partInfo.DataAddr = binAddr;
+            partInfo.DataDecodedMD5 = Utility.MD5Hash(bin);
             partInfo.DataEncodedMD5 = Utility.MD5Hash(file);
             partInfo.DataReveision = revision;
 

@@ -234,7 +234,7 @@ namespace SelbeRix.Model
 			get { return _pi.data_addr; }
 			set
 			{
-				_pi.data_addr = (UInt32)Math.Min(value, (UInt32)UInt32.MaxValue);
+				_pi.data_addr = Math.Min(value, UInt32.MaxValue);
 				// The value is written little-endian: bytes 16..19 hold the low to high bytes.
 				_rawBytes[16] = (byte)((_pi.data_addr << 24) >> 24 & 0xFF);
 				_rawBytes[17] = (byte)((_pi.data_addr << 16) >> 24 & 0xFF);
@@ -251,7 +251,7 @@ namespace SelbeRix.Model
 			get { return _pi.data_length; }
 			set
 			{
-				_pi.data_length = (UInt32)Math.Min(value, (UInt32)UInt32.MaxValue);
+				_pi.data_length = Math.Min(value, UInt32.MaxValue);
 				// Setting the length also recomputes the 512-byte page split. For 1300 that is 2
 				// full pages and 276 bytes on the last page.
 				_pi.data_full_page = (UInt16)(_pi.data_length / 512);
