@@ -67,13 +67,12 @@ namespace SelbeRix.Tests
         [Fact]
         public void LoadsAnHffFileWithItsCypressImage()
         {
-            Assert.Equal(64u, Load(WriteHff(Txt, CyTxt)).GetCyBinAddr());
             DorribexFirmwareFile file = Load(WriteHff(Txt, CyTxt));
 
             Assert.Equal("2.1.0", file.GetRevision());
             Assert.Equal(Txt, file.FirmwareFileContent);
-            byte[] cyBin = file.GetCyBin();
             Assert.Equal(64u, file.GetCyBinAddr());
+            byte[] cyBin = file.GetCyBin();
             Assert.Equal(0x20000 - 64, cyBin.Length);
             Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0x11, 0x22, 0x33, 0x44, 0x00 }, cyBin.Take(9));
 
